@@ -1,0 +1,17 @@
+namespace WinRT.GenericTypeInstantiations
+{
+    [global::System.Runtime.CompilerServices.CompilerGenerated]
+    internal static partial class Windows_Foundation_Collections_IIterable_1_Microsoft_Management_Deployment_PackageVersionId
+    {
+        public static bool EnsureInitialized() { return Initialized; }
+
+        private static unsafe bool Init()
+        {
+            // Registers the First callback for PackageVersionId collections, once per process.
+            global::ABI.System.Collections.Generic.IEnumerableMethods<global::Microsoft.Management.Deployment.PackageVersionId, nint>.InitRcwHelper(&First);
+            return true;
+        }
+
+        private static bool Initialized { get; } = Init();
+    }
+}

@@ -1,0 +1,17 @@
+namespace WinRT.GenericTypeInstantiations
+{
+    [global::System.Runtime.CompilerServices.CompilerGenerated]
+    internal static partial class Windows_Foundation_Collections_IIterator_1_Microsoft_Management_Deployment_Icon
+    {
+        public static bool EnsureInitialized() { return Initialized; }
+
+        private static unsafe bool Init()
+        {
+            // Registers the iterator callbacks for Icon once, through Initialized.
+            global::ABI.System.Collections.Generic.IEnumeratorMethods<global::Microsoft.Management.Deployment.Icon, nint>.InitRcwHelper(&get_Current, &GetMany);
+            return true;
+        }
+
+        private static bool Initialized { get; } = Init();
+    }
+}
