@@ -77,7 +77,7 @@ public sealed record SoftwarePackage
             var parts = new List<string>(3) { Identity.Publisher };
             // The default App kind is left out so the common case shows only the publisher; e.g.
             // "Contoso · Driver".
-            if (Identity.Kind != ApplicationKind.App) parts.Add(Identity.Kind.ToString());
+            if (Identity.Kind != PackageKind.App) parts.Add(Identity.Kind.ToString());
             // An Edition that is null, empty or whitespace is skipped rather than rendered as a
             // blank segment.
             if (!string.IsNullOrWhiteSpace(Identity.Edition)) parts.Add(Identity.Edition!);
