@@ -36,7 +36,7 @@ try
     builder.Services.AddSingleton<IValidateOptions<KioskOptions>, KioskOptionsValidator>();
 
     // Logging — configure Serilog from the host configuration and register it.
-    SerilogSetup.Configure(builder.Configuration, processKind: "service");
+    SerilogSetup.Configure(builder.Configuration, applicationName: "service");
     builder.Services.AddSerilog();
     builder.Services.AddSingleton<ILogger>(Log.Logger);
 

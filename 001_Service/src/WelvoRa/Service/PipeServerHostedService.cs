@@ -124,12 +124,12 @@ public sealed class PipeServerHostedService : BackgroundService
 
             return Task.FromResult(new InstallRequestResult(
                 new InstallStatusResponse(
-                    MessageType: PipeMessageTypes.InstallStatus,
+                    Type: PipeMessageTypes.InstallStatus,
                     PackageId: request.PackageId,
                     Status: InstallStatus.Failed,
                     ExitCode: null,
                     Message: errorMessage,
-                    Progress: null,
+                    DurationSeconds: null,
                     Timestamp: DateTime.UtcNow),
                 AfterResponseAsync: null));
         }
@@ -142,12 +142,12 @@ public sealed class PipeServerHostedService : BackgroundService
 
             return Task.FromResult(new InstallRequestResult(
                 new InstallStatusResponse(
-                    MessageType: PipeMessageTypes.InstallStatus,
+                    Type: PipeMessageTypes.InstallStatus,
                     PackageId: request.PackageId,
                     Status: InstallStatus.Busy,
                     ExitCode: null,
                     Message: "Another installation is already in progress.",
-                    Progress: null,
+                    DurationSeconds: null,
                     Timestamp: DateTime.UtcNow),
                 AfterResponseAsync: null));
         }
@@ -159,12 +159,12 @@ public sealed class PipeServerHostedService : BackgroundService
         // Build the deferred work BEFORE returning so the closure captures `request` for
         // both the immediate response message and the later background work.
         var immediateResponse = new InstallStatusResponse(
-            MessageType: PipeMessageTypes.InstallStatus,
+            Type: PipeMessageTypes.InstallStatus,
             PackageId: request.PackageId,
             Status: InstallStatus.Accepted,
             ExitCode: null,
             Message: "Installation request accepted.",
-            Progress: null,
+            DurationSeconds: null,
             Timestamp: DateTime.UtcNow);
 
         async Task AfterResponseAsync(CancellationToken ct)
@@ -185,12 +185,12 @@ public sealed class PipeServerHostedService : BackgroundService
                 }
 
                 var runningResponse = new InstallStatusResponse(
-                    MessageType: PipeMessageTypes.InstallStatus,
+                    Type: PipeMessageTypes.InstallStatus,
                     PackageId: request.PackageId,
                     Status: InstallStatus.Running,
                     ExitCode: null,
                     Message: "Installation in progress...",
-                    Progress: null,
+                    DurationSeconds: null,
                     Timestamp: DateTime.UtcNow);
 
                  // 2. Push Running status report to the dialog
@@ -214,12 +214,12 @@ public sealed class PipeServerHostedService : BackgroundService
                 try
                 {
                     var failureResponse = new InstallStatusResponse(
-                        MessageType: PipeMessageTypes.InstallStatus,
+                        Type: PipeMessageTypes.InstallStatus,
                         PackageId: request.PackageId,
                         Status: InstallStatus.Failed,
                         ExitCode: null,
                         Message: $"Unexpected error: {ex.Message}",
-                        Progress: null,
+                        DurationSeconds: null,
                         Timestamp: DateTime.UtcNow);
 
                     await _pipeServer.SendStatusAsync(failureResponse, CancellationToken.None)
@@ -254,12 +254,12 @@ public sealed class PipeServerHostedService : BackgroundService
 
             return Task.FromResult(new InstallRequestResult(
                 new InstallStatusResponse(
-                    MessageType: PipeMessageTypes.InstallStatus,
+                    Type: PipeMessageTypes.InstallStatus,
                     PackageId: request.PackageId,
                     Status: InstallStatus.Busy,
                     ExitCode: null,
                     Message: "Another installation is already in progress.",
-                    Progress: null,
+                    DurationSeconds: null,
                     Timestamp: DateTime.UtcNow),
                 AfterResponseAsync: null));
         }
@@ -269,12 +269,12 @@ public sealed class PipeServerHostedService : BackgroundService
             request.PackageId, request.RequestedBy);
 
         var immediateResponse = new InstallStatusResponse(
-            MessageType: PipeMessageTypes.InstallStatus,
+            Type: PipeMessageTypes.InstallStatus,
             PackageId: request.PackageId,
             Status: InstallStatus.Accepted,
             ExitCode: null,
             Message: "Upgrade request accepted.",
-            Progress: null,
+            DurationSeconds: null,
             Timestamp: DateTime.UtcNow);
 
         async Task AfterResponseAsync(CancellationToken ct)
@@ -286,12 +286,12 @@ public sealed class PipeServerHostedService : BackgroundService
                     try
                     {
                         await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-                            MessageType: PipeMessageTypes.InstallStatus,
+                            Type: PipeMessageTypes.InstallStatus,
                             PackageId: request.PackageId,
                             Status: InstallStatus.Running,
                             ExitCode: null,
                             Message: msg,
-                            Progress: null,
+                            DurationSeconds: null,
                             Timestamp: DateTime.UtcNow), ct).ConfigureAwait(false);
                     }
                     catch { /* progress channel is best-effort */ }
@@ -299,24 +299,24 @@ public sealed class PipeServerHostedService : BackgroundService
 
                 // Initial Running signal before the upgrade starts.
                 await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-                    MessageType: PipeMessageTypes.InstallStatus,
+                    Type: PipeMessageTypes.InstallStatus,
                     PackageId: request.PackageId,
                     Status: InstallStatus.Running,
                     ExitCode: null,
                     Message: "Starting upgrade...",
-                    Progress: null,
+                    DurationSeconds: null,
                     Timestamp: DateTime.UtcNow), ct).ConfigureAwait(false);
 
                 var (success, errorMessage) = await _wingetProbe.UpgradeAsync(
                     request.PackageId, progress, ct).ConfigureAwait(false);
 
                 var terminal = new InstallStatusResponse(
-                    MessageType: PipeMessageTypes.InstallStatus,
+                    Type: PipeMessageTypes.InstallStatus,
                     PackageId: request.PackageId,
                     Status: success ? InstallStatus.Succeeded : InstallStatus.Failed,
                     ExitCode: null,
                     Message: success ? "Upgrade completed successfully." : (errorMessage ?? "Upgrade failed."),
-                    Progress: null,
+                    DurationSeconds: null,
                     Timestamp: DateTime.UtcNow);
 
                 await _pipeServer.SendStatusAsync(terminal, ct).ConfigureAwait(false);
@@ -331,12 +331,12 @@ public sealed class PipeServerHostedService : BackgroundService
                 try
                 {
                     await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-                        MessageType: PipeMessageTypes.InstallStatus,
+                        Type: PipeMessageTypes.InstallStatus,
                         PackageId: request.PackageId,
                         Status: InstallStatus.Failed,
                         ExitCode: null,
                         Message: $"Unexpected error: {ex.Message}",
-                        Progress: null,
+                        DurationSeconds: null,
                         Timestamp: DateTime.UtcNow), CancellationToken.None).ConfigureAwait(false);
                 }
                 catch { /* pipe may have closed */ }
@@ -372,12 +372,12 @@ public sealed class PipeServerHostedService : BackgroundService
             request.PackageId, processCheck.ProcessName);
 
         await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-            MessageType: PipeMessageTypes.InstallStatus,
+            Type: PipeMessageTypes.InstallStatus,
             PackageId: request.PackageId,
             Status: InstallStatus.Running,
             ExitCode: null,
             Message: $"Checking whether {processCheck.ProcessName} is running...",
-            Progress: null,
+            DurationSeconds: null,
             Timestamp: DateTime.UtcNow), ct).ConfigureAwait(false);
 
         var matching = SafeGetProcessesByName(bareName);
@@ -398,18 +398,18 @@ public sealed class PipeServerHostedService : BackgroundService
         DisposeAll(matching);
 
         await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-            MessageType: PipeMessageTypes.InstallStatus,
+            Type: PipeMessageTypes.InstallStatus,
             PackageId: request.PackageId,
             Status: InstallStatus.Running,
             ExitCode: null,
             Message: $"Waiting for confirmation: {processCheck.Title}",
-            Progress: null,
+            DurationSeconds: null,
             Timestamp: DateTime.UtcNow), ct).ConfigureAwait(false);
 
         var requestId = Guid.NewGuid().ToString("N");
         var confirm = new ConfirmRequest(
-            MessageType: PipeMessageTypes.ConfirmRequest,
-            RequestId: requestId,
+            Type: PipeMessageTypes.ConfirmRequest,
+            Id: requestId,
             PackageId: request.PackageId,
             Title: processCheck.Title,
             Message: processCheck.Message,
@@ -427,40 +427,40 @@ public sealed class PipeServerHostedService : BackgroundService
                 request.PackageId);
 
             await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-                MessageType: PipeMessageTypes.InstallStatus,
+                Type: PipeMessageTypes.InstallStatus,
                 PackageId: request.PackageId,
                 Status: InstallStatus.Failed,
                 ExitCode: null,
                 Message: $"Pre-install confirmation failed: {confirmEx.Message}",
-                Progress: null,
+                DurationSeconds: null,
                 Timestamp: DateTime.UtcNow), CancellationToken.None).ConfigureAwait(false);
             return false;
         }
 
-        if (answer != ConfirmResult.Confirmed)
+        if (answer != ConfirmResult.Yes)
         {
             _logger.Information(
                 "User declined to close '{ProcessName}' for package '{PackageId}' — aborting install",
                 processCheck.ProcessName, request.PackageId);
 
             await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-                MessageType: PipeMessageTypes.InstallStatus,
+                Type: PipeMessageTypes.InstallStatus,
                 PackageId: request.PackageId,
                 Status: InstallStatus.Failed,
                 ExitCode: null,
                 Message: $"User cancelled: {processCheck.ProcessName} is still running.",
-                Progress: null,
+                DurationSeconds: null,
                 Timestamp: DateTime.UtcNow), ct).ConfigureAwait(false);
             return false;
         }
 
         await _pipeServer.SendStatusAsync(new InstallStatusResponse(
-            MessageType: PipeMessageTypes.InstallStatus,
+            Type: PipeMessageTypes.InstallStatus,
             PackageId: request.PackageId,
             Status: InstallStatus.Running,
             ExitCode: null,
             Message: $"Closing {processCheck.ProcessName}...",
-            Progress: null,
+            DurationSeconds: null,
             Timestamp: DateTime.UtcNow), ct).ConfigureAwait(false);
 
         // The user agreed — terminate any matching processes before the installer runs.

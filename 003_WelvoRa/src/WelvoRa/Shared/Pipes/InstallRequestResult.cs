@@ -8,4 +8,4 @@ namespace WelvoRa.Shared.Pipes;
 /// </summary>
 public sealed record InstallRequestResult(
     InstallStatusResponse Immediate,
-    Func<CancellationToken, Task>? Followup = null);
+    Func<CancellationToken, Task>? AfterResponseAsync = null);
