@@ -16,16 +16,17 @@ public sealed class RegistryProbe : IDetectionProbe
     public Task<DetectionResult> ProbeAsync(SoftwarePackage package, DetectionScope scope, CancellationToken cancellationToken)
     {
         var detection = package.Detection!;
-        var hive = detection.Hive?.ToUpperInvariant() switch
+        RegistryHive? hive = detection.Hive?.ToUpperInvariant() switch
         {
-            "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine,
-            "HKCU" or "HKEY_CURRENT_USER" => Registry.CurrentUser,
+            "HKLM" or "HKEY_LOCAL_MACHINE" => RegistryHive.LocalMachine,
+            "HKCU" or "HKEY_CURRENT_USER" => RegistryHive.CurrentUser,
             _ => null
         };
         if (hive is null)
             return Task.FromResult(DetectionResult.Error(package.Id, scope, Kind, $"Unknown registry hive '{detection.Hive}'"));
 
-        using var key = hive.OpenSubKey(detection.Path ?? string.Empty);
+        using var baseKey = RegistryKey.OpenBaseKey(hive.Value, RegistryView.Default);
+        using var key = baseKey.OpenSubKey(detection.Path ?? string.Empty);
         var value = key?.GetValue(detection.ValueName)?.ToString();
         if (value is null)
             return Task.FromResult(DetectionResult.NotInstalled(package.Id, scope, Kind));
