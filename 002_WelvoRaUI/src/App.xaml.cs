@@ -106,7 +106,7 @@ public partial class App : Application
 
 			// Serilog. We pass the host configuration so "Serilog" section from
 			// appsettings.json is picked up.
-			SerilogSetup.Configure(builder.Configuration, logSubdirectory: "ui");
+			SerilogSetup.Configure(builder.Configuration, applicationName: "ui");
 			builder.Services.AddSerilog();
 			// Also registered as Serilog.ILogger because several factories below resolve that type
 			// directly.
@@ -194,7 +194,7 @@ public partial class App : Application
 			{
 				// Blocking on the UI thread is deliberate: history must be ready before any window
 				// reads it. A failure is logged, and startup continues without history.
-				historyStore.InitializeAsync().GetAwaiter().GetResult();
+				historyStore.InitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
 				Log.Information(
 					"Startup: SQLite history initialized in {Ms} ms",
 					Stopwatch.GetElapsedTime(t0).TotalMilliseconds);
@@ -208,7 +208,7 @@ public partial class App : Application
 			try
 			{
 				var userConfigStore = _host.Services.GetRequiredService<IUserConfigStateStore>();
-				userConfigStore.InitializeAsync().GetAwaiter().GetResult();
+				userConfigStore.InitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
 				Log.Information("Startup: user-config-state store initialized");
 			}
 			catch (Exception ucInitEx)

@@ -167,12 +167,11 @@ public sealed partial class CatalogViewModel : ObservableObject
 
         try
         {
-            var machineScriptsDir = _options.MachineScriptsDir;
-            var catalog = await _catalogService.FetchCatalogAsync(machineScriptsDir).ConfigureAwait(false);
+            var catalog = await _catalogService.GetCatalogAsync(CancellationToken.None).ConfigureAwait(false);
             _allPackages = catalog.Packages;
 
-            var latest = await _historyStore.GetLatestPerPackageAsync(CancellationToken.None).ConfigureAwait(false);
-            var userStates = await _userConfigStore.LoadUserAsync(_currentUserSid, CancellationToken.None).ConfigureAwait(false);
+            var latest = await _historyStore.GetLatestByPackageAsync(CancellationToken.None).ConfigureAwait(false);
+            var userStates = await _userConfigStore.GetForUserAsync(_currentUserSid, CancellationToken.None).ConfigureAwait(false);
 
             // The awaits above use ConfigureAwait(false), so bound properties and the
             // ObservableCollection have to be touched through the dispatcher.
@@ -359,9 +358,9 @@ public sealed partial class CatalogViewModel : ObservableObject
                 Type: "InstallRequest",
                 PackageId: package.Id,
                 PackageName: package.Title,
-                Source: package.Install!.Source,
+                ScriptUrl: package.Install!.Source,
                 RequestedBy: $"{Environment.UserDomainName}\\{Environment.UserName}",
-                TargetMachine: Environment.MachineName,
+                MachineName: Environment.MachineName,
                 Timestamp: DateTime.UtcNow,
                 PreInstall: package.PreInstall);
 
@@ -380,7 +379,7 @@ public sealed partial class CatalogViewModel : ObservableObject
             {
                 switch (response.Status)
                 {
-                    // Accepted keeps the busy state. The final Completed or Failed status arrives
+                    // Accepted keeps the busy state. The final Succeeded or Failed status arrives
                     // later through HandleStatusUpdate.
                     case InstallStatus.Accepted:
                         StatusMessage = $"Installing {package.Title}...";
@@ -395,7 +394,7 @@ public sealed partial class CatalogViewModel : ObservableObject
                         break;
                     default:
                         // Any other status is treated as terminal in the direct reply, with the
-                        // same handling as a pushed Completed or Failed.
+                        // same handling as a pushed Succeeded or Failed.
                         _ = HandleTerminalStatusAsync(response);
                         break;
                 }
@@ -427,7 +426,7 @@ public sealed partial class CatalogViewModel : ObservableObject
 
             switch (response.Status)
             {
-                case InstallStatus.InProgress:
+                case InstallStatus.Running:
                     // The service's message is shown when present, otherwise a generic progress
                     // line.
                     StatusMessage = string.IsNullOrWhiteSpace(response.Message)
@@ -435,7 +434,7 @@ public sealed partial class CatalogViewModel : ObservableObject
                         : response.Message!;
                     break;
 
-                case InstallStatus.Completed:
+                case InstallStatus.Succeeded:
                 case InstallStatus.Failed:
                     _ = HandleTerminalStatusAsync(response);
                     break;
@@ -504,14 +503,14 @@ public sealed partial class CatalogViewModel : ObservableObject
         try
         {
             // If the just-finished machine-scope install also has User-scope work pending,
-            // hold off clearing the Completed banner — the throbber is still up and a banner
+            // hold off clearing the success banner — the throbber is still up and a banner
             // flicker in between would look like a bug.
             var willRunUserConfig =
-                response.Status == InstallStatus.Completed &&
+                response.Status == InstallStatus.Succeeded &&
                 card?.Package.UserConfig is not null &&
                 !card.IsUserConfigApplied;
 
-            if (response.Status == InstallStatus.Completed)
+            if (response.Status == InstallStatus.Succeeded)
             {
                 StatusMessage = $"{_installingPackageName} installed successfully";
                 _trayIconService.ShowInstallSuccess(_installingPackageName ?? response.PackageId);
@@ -540,7 +539,7 @@ public sealed partial class CatalogViewModel : ObservableObject
                 // Fire-and-forget so the install-status banner clears promptly: the machine-scope
                 // service refresh and the user-scope probe each update the card as their result
                 // arrives. The user-scope refresh is not gated on the pipe being connected.
-                if (response.Status == InstallStatus.Completed)
+                if (response.Status == InstallStatus.Succeeded)
                 {
                     _ = Task.Run(() => RedetectAfterInstallAsync(card.Package, CancellationToken.None));
                 }
@@ -619,11 +618,11 @@ public sealed partial class CatalogViewModel : ObservableObject
             Product: card.Package.Identity.Product,
             Version: card.Package.Identity.Version,
             Kind: card.Package.Identity.Kind,
-            Result: response.Status,
+            Status: response.Status,
             ExitCode: response.ExitCode,
-            Message: response.Message,
+            ErrorMessage: response.Message,
             RequestedBy: $"{Environment.UserDomainName}\\{Environment.UserName}",
-            TargetMachine: Environment.MachineName,
+            MachineName: Environment.MachineName,
             DurationSeconds: response.DurationSeconds ?? 0,
             TimestampUtc: DateTime.UtcNow,
             Output: response.Output,
@@ -828,11 +827,11 @@ public sealed partial class CatalogViewModel : ObservableObject
             }
 
             var state = new UserConfigState(
-                UserSid: _currentUserSid,
+                Sid: _currentUserSid,
                 PackageId: package.Id,
                 Status: result.Success ? UserConfigStatus.Applied : UserConfigStatus.Failed,
                 ExitCode: result.ExitCode,
-                LastRunUtc: DateTime.UtcNow,
+                AppliedAtUtc: DateTime.UtcNow,
                 Output: result.Output,
                 LogPath: result.LogPath);
 

@@ -47,7 +47,7 @@ public sealed partial class HistoryViewModel : ObservableObject
             // rows are still shown.
             try
             {
-                var userConfigs = await _userConfigStore.GetForUserAsync(_sid).ConfigureAwait(true);
+                var userConfigs = await _userConfigStore.GetForUserAsync(_sid, CancellationToken.None).ConfigureAwait(true);
                 foreach (var snap in userConfigs.Values)
                 {
                     rows.Add(new HistoryRow(

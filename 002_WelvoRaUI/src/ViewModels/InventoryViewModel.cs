@@ -92,11 +92,11 @@ public sealed partial class InventoryViewModel : ObservableObject
         var request = new InstallRequest(
             Type: WingetUpgradeRequestType,
             PackageId: row.Id,
-            Product: row.Name,
-            Url: string.Empty,
-            User: Environment.UserDomainName + "\\" + Environment.UserName,
-            Machine: Environment.MachineName,
-            TimestampUtc: DateTime.UtcNow
+            PackageName: row.Name,
+            ScriptUrl: string.Empty,
+            RequestedBy: Environment.UserDomainName + "\\" + Environment.UserName,
+            MachineName: Environment.MachineName,
+            Timestamp: DateTime.UtcNow
         );
 
         _logger.Information("Sending winget upgrade request for {PackageId} ({Name}) {InstalledVersion} → {AvailableVersion}",
@@ -104,7 +104,7 @@ public sealed partial class InventoryViewModel : ObservableObject
 
         try
         {
-            var response = await _pipeClient.SendInstallRequestAsync(request).ConfigureAwait(true);
+            var response = await _pipeClient.SendInstallRequestAsync(request, CancellationToken.None).ConfigureAwait(true);
             // Accepted keeps the row upgrading and waits for status updates; any other status ends
             // the attempt and re-enables the button.
             switch (response.Status)
@@ -141,10 +141,10 @@ public sealed partial class InventoryViewModel : ObservableObject
         {
             switch (status.Status)
             {
-                case InstallStatus.Installing:
+                case InstallStatus.Running:
                     row.SetUpgradeProgress(status.Message ?? "Upgrading...");
                     break;
-                case InstallStatus.Completed:
+                case InstallStatus.Succeeded:
                     _logger.Information("Upgrade completed for {PackageId}", row.Id);
                     row.SetUpgradeCompleted();
                     // Not awaited; LoadAsync handles its own errors and replaces every row,

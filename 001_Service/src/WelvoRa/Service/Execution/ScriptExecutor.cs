@@ -40,12 +40,7 @@ public sealed class ScriptExecutor : IScriptExecutor
                 _httpClientFactory.CreateClient(), request.ScriptUrl,
                 TimeSpan.FromMinutes(_options.ScriptTimeoutMinutes), _logger, cancellationToken).ConfigureAwait(false);
 
-            var matched = run.ExitCode is { } code ? PowerShellScriptRunner.MatchExitCode(new InstallExitCodes(), code) : null;
-            var message = run.TimedOut
-                ? $"Script timed out after {_options.ScriptTimeoutMinutes} minute(s)."
-                : matched is not null
-                    ? $"Exit code {run.ExitCode} ({matched})."
-                    : $"Exit code {run.ExitCode} is not a success code.";
+            var (success, message) = run.Judge(new InstallExitCodes());
 
             var header = string.Join(Environment.NewLine,
                 $"Package:      {request.PackageId} ({request.PackageName})",
@@ -58,7 +53,7 @@ public sealed class ScriptExecutor : IScriptExecutor
             return new InstallStatusResponse(
                 Type: PipeMessageTypes.InstallStatus,
                 PackageId: request.PackageId,
-                Status: matched is not null ? InstallStatus.Succeeded : InstallStatus.Failed,
+                Status: success ? InstallStatus.Succeeded : InstallStatus.Failed,
                 ExitCode: run.ExitCode,
                 Message: message,
                 DurationSeconds: run.Duration.TotalSeconds,

@@ -9,7 +9,26 @@ namespace WelvoRa.Shared.Scripts;
 /// Outcome of one script run: the exit code (null when the run timed out), stdout and stderr
 /// as one transcript, and how long it took.
 /// </summary>
-public sealed record ScriptRunResult(int? ExitCode, string Output, bool TimedOut, TimeSpan Duration);
+public sealed record ScriptRunResult(int? ExitCode, string Output, bool TimedOut, TimeSpan Duration)
+{
+    /// <summary>
+    /// Judges the run by <paramref name="codes"/>: an exit code in its Success, RebootRequired or
+    /// AlreadyInstalled list is a success. The message names the list, or the timeout.
+    /// </summary>
+    public (bool Success, string Message) Judge(InstallExitCodes codes)
+    {
+        if (ExitCode is not { } code)
+            return (false, $"Script timed out after {Duration.TotalSeconds:N0}s.");
+
+        var matched = codes.Success.Contains(code) ? nameof(InstallExitCodes.Success)
+            : codes.RebootRequired.Contains(code) ? nameof(InstallExitCodes.RebootRequired)
+            : codes.AlreadyInstalled.Contains(code) ? nameof(InstallExitCodes.AlreadyInstalled)
+            : null;
+        return matched is null
+            ? (false, $"Exit code {code} is not a success code.")
+            : (true, $"Exit code {code} ({matched}).");
+    }
+}
 
 /// <summary>
 /// Runs a PowerShell script from its URL, for install, user-config and detection scripts alike:
@@ -77,14 +96,4 @@ public static class PowerShellScriptRunner
             catch (IOException ex) { logger.Warning(ex, "Could not delete temporary script {Path}", path); }
         }
     }
-
-    /// <summary>
-    /// Names the list of <paramref name="codes"/> that holds <paramref name="exitCode"/>
-    /// (Success, RebootRequired or AlreadyInstalled), or null when none does.
-    /// </summary>
-    public static string? MatchExitCode(InstallExitCodes codes, int exitCode) =>
-        codes.Success.Contains(exitCode) ? nameof(InstallExitCodes.Success)
-        : codes.RebootRequired.Contains(exitCode) ? nameof(InstallExitCodes.RebootRequired)
-        : codes.AlreadyInstalled.Contains(exitCode) ? nameof(InstallExitCodes.AlreadyInstalled)
-        : null;
 }
