@@ -7,6 +7,7 @@ using Xunit;
 
 namespace WelvoRa.Tests;
 
+[Collection(nameof(WingetProbe))]
 public class ProbeTests
 {
     private static readonly string Stubs = Path.Combine(RepoRoot(), "stubs");
@@ -14,6 +15,14 @@ public class ProbeTests
     static ProbeTests()
     {
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    /// <summary>Puts stubs/winget on PATH with a fresh copy of its data file.</summary>
+    internal static void UseWingetStandIn()
+    {
+        var data = Path.GetTempFileName();
+        System.IO.File.Copy(Path.Combine(Stubs, "winget-packages.json"), data, overwrite: true);
+        Environment.SetEnvironmentVariable("WINGET_STUB_DATA", data);
     }
 
     [Fact]
@@ -55,9 +64,7 @@ public class ProbeTests
     [Fact]
     public async Task WingetProbe_ListsProbesAndUpgradesThroughTheWingetCommandLine()
     {
-        var data = Path.GetTempFileName();
-        System.IO.File.Copy(Path.Combine(Stubs, "winget-packages.json"), data, overwrite: true);
-        Environment.SetEnvironmentVariable("WINGET_STUB_DATA", data);
+        UseWingetStandIn();
         var probe = new WingetProbe(Logger.None);
 
         var inventory = await probe.GetInventoryAsync();

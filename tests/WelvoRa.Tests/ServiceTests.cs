@@ -21,6 +21,7 @@ namespace WelvoRa.Tests;
 /// The service joined as Program.cs joins it, driven through a real PipeClient; pwsh runs the
 /// scripts the test serves.
 /// </summary>
+[Collection(nameof(WingetProbe))]
 public sealed class ServiceTests : IAsyncLifetime
 {
     private readonly Shared.Configuration.KioskOptions _options = TestOptions.Valid();
@@ -92,6 +93,22 @@ public sealed class ServiceTests : IAsyncLifetime
         while (!_executor.IsBusy) await Task.Delay(20);
         Assert.Equal(InstallStatus.Busy, (await SendAsync("ok.ps1")).Status);
         Assert.Equal(InstallStatus.Succeeded, (await NextUpdateAsync()).Status);
+    }
+
+    [Fact]
+    public async Task WingetUpgradeRequest_UpgradesThroughWingetAndSucceeds()
+    {
+        ProbeTests.UseWingetStandIn();
+
+        var accepted = await _client.SendInstallRequestAsync(
+            Request(string.Empty) with { Type = "WingetUpgradeRequest", PackageId = "Git.Git" }, CancellationToken.None);
+        InstallStatusResponse last;
+        do last = await NextUpdateAsync();
+        while (last.Status == InstallStatus.Running);
+
+        Assert.Equal(InstallStatus.Accepted, accepted.Status);
+        Assert.Equal(("Git.Git", InstallStatus.Succeeded), (last.PackageId, last.Status));
+        Assert.Equal("2.47.1", (await new WingetProbe(Logger.None).GetInventoryAsync())["Git.Git"].InstalledVersion);
     }
 
     [Theory]
