@@ -5,6 +5,7 @@ using Serilog.Core;
 using WelvoRa.Service;
 using WelvoRa.Service.Detection;
 using WelvoRa.Service.Execution;
+using WelvoRa.Shared.Configuration;
 using WelvoRa.Shared.Detection;
 using WelvoRa.Shared.Enums;
 using WelvoRa.Shared.Logging;
@@ -24,7 +25,7 @@ namespace WelvoRa.Tests;
 [Collection(nameof(WingetProbe))]
 public sealed class ServiceTests : IAsyncLifetime
 {
-    private readonly Shared.Configuration.KioskOptions _options = TestOptions.Valid();
+    private readonly KioskOptions _options = TestOptions.Valid();
     private readonly Dictionary<string, string> _served = new()
     {
         ["/scripts/ok.ps1"] = "Write-Output 'hello from script'; exit 0",
