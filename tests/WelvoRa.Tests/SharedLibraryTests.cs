@@ -37,6 +37,17 @@ public class SharedLibraryTests
     }
 
     [Fact]
+    public async Task PipeClient_ConnectToAPipeNobodyServesGivesUpWithFalse()
+    {
+        await using var client = new PipeClient(TestOptions.Valid().PipeName, Logger.None);
+
+        var connected = await client.ConnectAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.False(connected);
+        Assert.False(client.IsConnected);
+    }
+
+    [Fact]
     public async Task PipeMessageFraming_RoundTripsAFrameAndReadsNullOnCleanClose()
     {
         var stream = new MemoryStream();

@@ -15,6 +15,9 @@ namespace WelvoRa.Shared.Pipes;
 /// </summary>
 public sealed class PipeClient : IPipeClient, IAsyncDisposable
 {
+    // How long ConnectAsync waits for the service before it gives up with a TimeoutException.
+    private const int ConnectTimeoutMilliseconds = 5000;
+
     private readonly string _pipeName;
     private readonly ILogger _logger;
     private NamedPipeClientStream? _pipe;
@@ -71,7 +74,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
 
             _logger.Information("Connecting to pipe '{PipeName}'...", _pipeName);
 
-            await _pipe.ConnectAsync(cancellationToken).ConfigureAwait(false);
+            await _pipe.ConnectAsync(ConnectTimeoutMilliseconds, cancellationToken).ConfigureAwait(false);
 
             _logger.Information("Connected to pipe '{PipeName}'", _pipeName);
 
