@@ -11,6 +11,9 @@ public static class WpfTraceLogging
 {
 	public static void Wire()
 	{
+		// WPF writes binding traces only under a debugger unless its sources are refreshed;
+		// Refresh also resets Trace.Listeners, so it comes before any listener is added.
+		PresentationTraceSources.Refresh();
 		Trace.Listeners.Add(new SerilogTraceListener("Trace"));
 
 		var dataBinding = PresentationTraceSources.DataBindingSource;
