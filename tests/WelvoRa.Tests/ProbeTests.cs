@@ -17,12 +17,13 @@ public class ProbeTests
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    /// <summary>Puts stubs/winget on PATH with a fresh copy of its data file.</summary>
-    internal static void UseWingetStandIn()
+    /// <summary>Puts stubs/winget on PATH with a fresh copy of its data file, and returns that copy's path.</summary>
+    internal static string UseWingetStandIn()
     {
         var data = Path.GetTempFileName();
         System.IO.File.Copy(Path.Combine(Stubs, "winget-packages.json"), data, overwrite: true);
         Environment.SetEnvironmentVariable("WINGET_STUB_DATA", data);
+        return data;
     }
 
     [Fact]

@@ -46,9 +46,10 @@ public sealed class ServiceTests : IAsyncLifetime
         var options = TestOptions.Wrap(_options);
         _server = new PipeServer(_options.PipeName, Logger.None);
         _executor = new ScriptExecutor(http, new InstallLogWriter(Logger.None, Directory.CreateTempSubdirectory().FullName), options, Logger.None);
-        _hosted = new PipeServerHostedService(options, new ScriptValidator(options, Logger.None), _executor, _server, new WingetProbe(Logger.None), Logger.None);
+        var winget = new WingetProbe(Logger.None);
+        _hosted = new PipeServerHostedService(options, new ScriptValidator(options, Logger.None), _executor, _server, winget, Logger.None);
         _detection = new DetectionHostedService(_server, new PackageCatalogService(http, options, Logger.None),
-            new DetectionRunner([new FileProbe()], Logger.None), options, Logger.None);
+            new DetectionRunner([new FileProbe(), winget], Logger.None), winget, options, Logger.None);
         await _hosted.StartAsync(CancellationToken.None);
         await _detection.StartAsync(CancellationToken.None);
 
@@ -149,16 +150,23 @@ public sealed class ServiceTests : IAsyncLifetime
     [Fact]
     public async Task DetectionRequest_IsAnsweredWithResultsForTheCatalog()
     {
-        var received = new TaskCompletionSource<DetectionResults>();
-        _client.OnDetectionResults += results => received.TrySetResult(results);
-
-        await _client.SendDetectionRequestAsync(new DetectionRequest("DetectionRequest", null, DateTime.UtcNow), CancellationToken.None);
-        var results = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var results = await DetectAsync(null);
 
         Assert.Equal("DetectionResults", results.Type);
         var tool = Assert.Single(results.Results, r => r.PackageId == "contoso-tool");
         Assert.False(tool.Installed);
         Assert.Equal("kind not implemented", Assert.Single(results.Results, r => r.PackageId == "fabrikam-profile").ErrorMessage);
+    }
+
+    [Fact]
+    public async Task DetectionRequest_ReadsTheWingetListAfreshEachTime()
+    {
+        var data = ProbeTests.UseWingetStandIn();
+        Assert.Equal("2.44.0", Assert.Single((await DetectAsync("git")).Results).InstalledVersion);
+
+        File.WriteAllText(data, "[]");
+
+        Assert.False(Assert.Single((await DetectAsync("git")).Results).Installed);
     }
 
     [Fact]
@@ -187,6 +195,14 @@ public sealed class ServiceTests : IAsyncLifetime
         await disabled.StartAsync(CancellationToken.None);
         await disabled.StopAsync(CancellationToken.None);
         Assert.Empty(silent.Requests);
+    }
+
+    private async Task<DetectionResults> DetectAsync(string? packageId)
+    {
+        var received = new TaskCompletionSource<DetectionResults>();
+        _client.OnDetectionResults += results => received.TrySetResult(results);
+        await _client.SendDetectionRequestAsync(new DetectionRequest("DetectionRequest", packageId, DateTime.UtcNow), CancellationToken.None);
+        return await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     private static InstallRequest Request(string scriptUrl) => new(

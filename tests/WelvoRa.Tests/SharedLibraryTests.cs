@@ -97,7 +97,7 @@ public class SharedLibraryTests
 
         var catalog = await service.GetCatalogAsync(CancellationToken.None);
 
-        Assert.Equal(["contoso-tool", "fabrikam-profile"], catalog.Packages.Select(p => p.Id));
+        Assert.Equal(["contoso-tool", "fabrikam-profile", "git"], catalog.Packages.Select(p => p.Id));
     }
 
     [Fact]

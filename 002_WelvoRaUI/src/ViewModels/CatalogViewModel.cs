@@ -659,6 +659,8 @@ public sealed partial class CatalogViewModel : ObservableObject
             return;
         }
 
+        // Each detection cycle reads the winget list afresh.
+        _wingetProbe.InvalidateCache();
         // Winget inventory log; failures are non-fatal.
         try { await _wingetProbe.LogInventoryAsync(cancellationToken).ConfigureAwait(false); }
         catch (Exception ex) { _logger.Warning(ex, "Winget inventory log failed (UI side)"); }
