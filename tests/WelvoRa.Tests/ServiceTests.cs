@@ -113,22 +113,46 @@ public sealed class ServiceTests : IAsyncLifetime
         Assert.Equal("2.47.1", (await new WingetProbe(Logger.None).GetInventoryAsync())["Git.Git"].InstalledVersion);
     }
 
+    [Fact]
+    public async Task TwoAcceptedInstalls_NeverRunTheirScriptsAtOnce()
+    {
+        // The first request waits on its confirmation while the second is accepted and starts its script.
+        using var blocker = StartBlocker(out var preInstall);
+        var (asked, release) = (new TaskCompletionSource(), new TaskCompletionSource());
+        _client.OnConfirmRequest += async request =>
+        {
+            asked.SetResult();
+            await release.Task;
+            return new ConfirmResponse("ConfirmResponse", request.Id, ConfirmResult.Yes, DateTime.UtcNow);
+        };
+
+        await _client.SendInstallRequestAsync(
+            Request($"{TestOptions.BaseUrl}/ok.ps1") with { PackageId = "first", PreInstall = preInstall }, CancellationToken.None);
+        await asked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(InstallStatus.Accepted, (await SendAsync("slow.ps1")).Status);
+        while (!_executor.IsBusy) await Task.Delay(20);
+        release.SetResult();
+
+        var ends = new Dictionary<string, InstallStatusResponse>();
+        while (ends.Count < 2)
+        {
+            var update = await NextUpdateAsync();
+            if (update.Status != InstallStatus.Running) ends[update.PackageId] = update;
+        }
+
+        Assert.Equal(InstallStatus.Succeeded, ends["contoso-tool"].Status);
+        Assert.Equal((InstallStatus.Failed, "Another installation is already in progress."), (ends["first"].Status, ends["first"].Message));
+    }
+
     [Theory]
     [InlineData(ConfirmResult.No)]
     [InlineData(ConfirmResult.Yes)]
     public async Task ProcessCheck_AsksTheUserAndClosesTheProcessOnlyOnYes(ConfirmResult answer)
     {
-        var name = "wvt" + Guid.NewGuid().ToString("N")[..10];
-        var copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
-        File.Copy("/bin/sleep", copy);
-        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        using var blocker = Process.Start(copy, "120");
+        using var blocker = StartBlocker(out var preInstall);
         _client.OnConfirmRequest += request => Task.FromResult(new ConfirmResponse("ConfirmResponse", request.Id, answer, DateTime.UtcNow));
 
-        var check = new PackageProcessCheck { ProcessName = name, Title = "Close it", Message = "It must close." };
-        await _client.SendInstallRequestAsync(
-            Request($"{TestOptions.BaseUrl}/ok.ps1") with { PreInstall = new PackagePreInstall { ProcessCheck = check } },
-            CancellationToken.None);
+        await _client.SendInstallRequestAsync(Request($"{TestOptions.BaseUrl}/ok.ps1") with { PreInstall = preInstall }, CancellationToken.None);
         InstallStatusResponse last;
         do last = await NextUpdateAsync();
         while (last.Status == InstallStatus.Running);
@@ -203,6 +227,17 @@ public sealed class ServiceTests : IAsyncLifetime
         _client.OnDetectionResults += results => received.TrySetResult(results);
         await _client.SendDetectionRequestAsync(new DetectionRequest("DetectionRequest", packageId, DateTime.UtcNow), CancellationToken.None);
         return await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    /// <summary>Runs a copy of sleep under a fresh name, and the pre-install check that finds it.</summary>
+    private static Process StartBlocker(out PackagePreInstall preInstall)
+    {
+        var name = "wvt" + Guid.NewGuid().ToString("N")[..10];
+        var copy = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
+        File.Copy("/bin/sleep", copy);
+        File.SetUnixFileMode(copy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        preInstall = new PackagePreInstall { ProcessCheck = new PackageProcessCheck { ProcessName = name, Title = "Close it", Message = "It must close." } };
+        return Process.Start(copy, "120");
     }
 
     private static InstallRequest Request(string scriptUrl) => new(

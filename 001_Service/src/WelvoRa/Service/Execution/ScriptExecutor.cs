@@ -33,7 +33,20 @@ public sealed class ScriptExecutor : IScriptExecutor
 
     public async Task<InstallStatusResponse> ExecuteAsync(InstallRequest request, CancellationToken cancellationToken)
     {
-        Interlocked.Exchange(ref _busy, 1);
+        // Only the request that takes the flag runs; any other ends at once without its script.
+        if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0)
+        {
+            _logger.Warning("Install of '{PackageId}' refused — another installation is in progress", request.PackageId);
+            return new InstallStatusResponse(
+                Type: PipeMessageTypes.InstallStatus,
+                PackageId: request.PackageId,
+                Status: InstallStatus.Failed,
+                ExitCode: null,
+                Message: "Another installation is already in progress.",
+                DurationSeconds: null,
+                Timestamp: DateTime.UtcNow);
+        }
+
         try
         {
             var run = await PowerShellScriptRunner.RunAsync(
