@@ -26,6 +26,7 @@ public class SharedLibraryTests
     [InlineData("https://evil.test/scripts/tool.ps1", false)]
     [InlineData("https://kiosk.test:8443/scripts/tool.ps1", false)]
     [InlineData("https://kiosk.test/other/tool.ps1", false)]
+    [InlineData("https://kiosk.test/scripts-other/tool.ps1", false)]
     public void ScriptValidator_AcceptsOnlyHttpsUrlsUnderBaseUrl(string url, bool expected)
     {
         var validator = new ScriptValidator(TestOptions.Wrap(TestOptions.Valid()), Logger.None);

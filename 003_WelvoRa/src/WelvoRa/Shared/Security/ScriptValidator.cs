@@ -66,7 +66,7 @@ public sealed class ScriptValidator : IScriptValidator
 
         if (!string.Equals(parsedUri.Host, parsedBaseUri.Host, StringComparison.OrdinalIgnoreCase) ||
             parsedUri.Port != parsedBaseUri.Port ||
-            !parsedUri.AbsolutePath.StartsWith(parsedBaseUri.AbsolutePath, StringComparison.Ordinal))
+            !parsedUri.AbsolutePath.StartsWith(parsedBaseUri.AbsolutePath.TrimEnd('/') + "/", StringComparison.Ordinal))
         {
             _logger.Warning(
                 "Script URL rejected — does not start with BaseUrl. ScriptUrl: {ScriptUrl}, BaseUrl: {BaseUrl}",
