@@ -77,6 +77,7 @@ public static class SerilogSetup
 
         // ReadFrom.Configuration comes first, so the config section sets the levels while the
         // sinks added in code are always present as well.
+        var bootstrapLogger = Log.Logger;
         Log.Logger = new LoggerConfiguration()
             .ReadFrom.Configuration(configuration)
             .Enrich.WithProperty("Application", applicationName)
@@ -89,5 +90,7 @@ public static class SerilogSetup
                 retainedFileCountLimit: 90,
                 outputTemplate: FileTemplate)
             .CreateLogger();
+        // Disposing the replaced logger closes the bootstrap file it still holds open.
+        (bootstrapLogger as IDisposable)?.Dispose();
     }
 }

@@ -79,6 +79,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
             _logger.Information("Connected to pipe '{PipeName}'", _pipeName);
 
             // Start the read loop to listen for service responses
+            _readLoopCts?.Dispose();
             _readLoopCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // Not awaited; the loop runs for the lifetime of the connection and is awaited in
             // DisconnectAsync or DisposeAsync.
