@@ -102,11 +102,8 @@ public sealed class ServiceTests : IAsyncLifetime
     {
         ProbeTests.UseWingetStandIn();
 
-        var accepted = await _client.SendInstallRequestAsync(
-            Request(string.Empty) with { Type = "WingetUpgradeRequest", PackageId = "Git.Git" }, CancellationToken.None);
-        InstallStatusResponse last;
-        do last = await NextUpdateAsync();
-        while (last.Status == InstallStatus.Running);
+        var accepted = await SendUpgradeAsync();
+        var last = await LastUpdateAsync();
 
         Assert.Equal(InstallStatus.Accepted, accepted.Status);
         Assert.Equal(("Git.Git", InstallStatus.Succeeded), (last.PackageId, last.Status));
@@ -114,9 +111,9 @@ public sealed class ServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task TwoAcceptedInstalls_NeverRunTheirScriptsAtOnce()
+    public async Task OneInstallationAtATime_OthersAreBusyFromAcceptanceUntilItEnds()
     {
-        // The first request waits on its confirmation while the second is accepted and starts its script.
+        // An install waiting on its confirmation holds the slot: another install and an upgrade are refused.
         using var blocker = StartBlocker(out var preInstall);
         var (asked, release) = (new TaskCompletionSource(), new TaskCompletionSource());
         _client.OnConfirmRequest += async request =>
@@ -126,22 +123,19 @@ public sealed class ServiceTests : IAsyncLifetime
             return new ConfirmResponse("ConfirmResponse", request.Id, ConfirmResult.Yes, DateTime.UtcNow);
         };
 
-        await _client.SendInstallRequestAsync(
-            Request($"{TestOptions.BaseUrl}/ok.ps1") with { PackageId = "first", PreInstall = preInstall }, CancellationToken.None);
+        await _client.SendInstallRequestAsync(Request($"{TestOptions.BaseUrl}/ok.ps1") with { PreInstall = preInstall }, CancellationToken.None);
         await asked.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(InstallStatus.Accepted, (await SendAsync("slow.ps1")).Status);
-        while (!_executor.IsBusy) await Task.Delay(20);
+        Assert.Equal(InstallStatus.Busy, (await SendAsync("ok.ps1")).Status);
+        Assert.Equal(InstallStatus.Busy, (await SendUpgradeAsync()).Status);
         release.SetResult();
+        Assert.Equal(InstallStatus.Succeeded, (await LastUpdateAsync()).Status);
 
-        var ends = new Dictionary<string, InstallStatusResponse>();
-        while (ends.Count < 2)
-        {
-            var update = await NextUpdateAsync();
-            if (update.Status != InstallStatus.Running) ends[update.PackageId] = update;
-        }
-
-        Assert.Equal(InstallStatus.Succeeded, ends["contoso-tool"].Status);
-        Assert.Equal((InstallStatus.Failed, "Another installation is already in progress."), (ends["first"].Status, ends["first"].Message));
+        // A running winget upgrade holds it too; the stand-in prints nothing before pwsh has started.
+        ProbeTests.UseWingetStandIn();
+        Assert.Equal(InstallStatus.Accepted, (await SendUpgradeAsync()).Status);
+        Assert.Equal("Starting upgrade...", (await NextUpdateAsync()).Message);
+        Assert.Equal(InstallStatus.Busy, (await SendAsync("ok.ps1")).Status);
+        Assert.Equal(InstallStatus.Succeeded, (await LastUpdateAsync()).Status);
     }
 
     [Theory]
@@ -153,9 +147,7 @@ public sealed class ServiceTests : IAsyncLifetime
         _client.OnConfirmRequest += request => Task.FromResult(new ConfirmResponse("ConfirmResponse", request.Id, answer, DateTime.UtcNow));
 
         await _client.SendInstallRequestAsync(Request($"{TestOptions.BaseUrl}/ok.ps1") with { PreInstall = preInstall }, CancellationToken.None);
-        InstallStatusResponse last;
-        do last = await NextUpdateAsync();
-        while (last.Status == InstallStatus.Running);
+        var last = await LastUpdateAsync();
 
         if (answer == ConfirmResult.No)
         {
@@ -246,6 +238,18 @@ public sealed class ServiceTests : IAsyncLifetime
     private Task<InstallStatusResponse> SendAsync(string script) =>
         _client.SendInstallRequestAsync(Request($"{TestOptions.BaseUrl}/{script}"), CancellationToken.None);
 
+    private Task<InstallStatusResponse> SendUpgradeAsync() =>
+        _client.SendInstallRequestAsync(Request(string.Empty) with { Type = "WingetUpgradeRequest", PackageId = "Git.Git" }, CancellationToken.None);
+
     private async Task<InstallStatusResponse> NextUpdateAsync() =>
         await _updates.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(60));
+
+    /// <summary>Skips the Running updates and returns the status that ends the request.</summary>
+    private async Task<InstallStatusResponse> LastUpdateAsync()
+    {
+        InstallStatusResponse last;
+        do last = await NextUpdateAsync();
+        while (last.Status == InstallStatus.Running);
+        return last;
+    }
 }

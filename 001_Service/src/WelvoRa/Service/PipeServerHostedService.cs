@@ -32,6 +32,10 @@ public sealed class PipeServerHostedService : BackgroundService
     private readonly WingetProbe _wingetProbe;
     private readonly ILogger _logger;
 
+    // The accepted install or upgrade that holds the one installation slot, from its acceptance
+    // until it ends; null when none does.
+    private InstallRequest? _activeRequest;
+
     public PipeServerHostedService(
         IOptions<KioskOptions> options,
         IScriptValidator scriptValidator,
@@ -134,7 +138,7 @@ public sealed class PipeServerHostedService : BackgroundService
                 AfterResponseAsync: null));
         }
 
-        if (_scriptExecutor.IsBusy)
+        if (Interlocked.CompareExchange(ref _activeRequest, request, null) is not null)
         {
             _logger.Warning(
                 "Install request rejected for package '{PackageId}' — another installation is in progress",
@@ -199,6 +203,8 @@ public sealed class PipeServerHostedService : BackgroundService
                  // 3. Install application from given installer url.
                 var result = await _scriptExecutor.ExecuteAsync(request, ct).ConfigureAwait(false);
 
+                // Freed before the client hears the result, so its next request is not refused.
+                Interlocked.CompareExchange(ref _activeRequest, null, request);
                 await _pipeServer.SendStatusAsync(result, ct).ConfigureAwait(false);
 
                 _logger.Information(
@@ -232,6 +238,10 @@ public sealed class PipeServerHostedService : BackgroundService
                         request.PackageId);
                 }
             }
+            finally
+            {
+                Interlocked.CompareExchange(ref _activeRequest, null, request);
+            }
         }
 
         return Task.FromResult<InstallRequestResult>(
@@ -246,7 +256,7 @@ public sealed class PipeServerHostedService : BackgroundService
     /// </summary>
     private Task<InstallRequestResult> HandleWingetUpgradeAsync(InstallRequest request)
     {
-        if (_scriptExecutor.IsBusy)
+        if (Interlocked.CompareExchange(ref _activeRequest, request, null) is not null)
         {
             _logger.Warning(
                 "Winget upgrade request rejected for '{PackageId}' — another installation is in progress",
@@ -319,6 +329,7 @@ public sealed class PipeServerHostedService : BackgroundService
                     DurationSeconds: null,
                     Timestamp: DateTime.UtcNow);
 
+                Interlocked.CompareExchange(ref _activeRequest, null, request);
                 await _pipeServer.SendStatusAsync(terminal, ct).ConfigureAwait(false);
 
                 _logger.Information(
@@ -340,6 +351,10 @@ public sealed class PipeServerHostedService : BackgroundService
                         Timestamp: DateTime.UtcNow), CancellationToken.None).ConfigureAwait(false);
                 }
                 catch { /* pipe may have closed */ }
+            }
+            finally
+            {
+                Interlocked.CompareExchange(ref _activeRequest, null, request);
             }
         }
 

@@ -178,10 +178,17 @@ public sealed class PipeServer : IPipeServer, IAsyncDisposable
                         return;
                     }
                     var result = await onInstall(request).ConfigureAwait(false);
-                    await connection.WriteAsync(Serialize(result.Immediate), cancellationToken).ConfigureAwait(false);
-                    // Off the read loop: the callback may wait for a ConfirmResponse read by this loop.
-                    if (result.AfterResponseAsync is { } afterResponse)
-                        _ = Task.Run(() => afterResponse(cancellationToken), CancellationToken.None);
+                    try
+                    {
+                        await connection.WriteAsync(Serialize(result.Immediate), cancellationToken).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        // Off the read loop: the callback may wait for a ConfirmResponse read by this loop.
+                        // It runs even when the reply could not be written, so accepted work always ends.
+                        if (result.AfterResponseAsync is { } afterResponse)
+                            _ = Task.Run(() => afterResponse(cancellationToken), CancellationToken.None);
+                    }
                     break;
 
                 case PipeMessageTypes.DetectionRequest:
