@@ -57,7 +57,7 @@ public partial class MainWindow : System.Windows.Window
 		public void Execute(object? parameter)
 		{
 			// The file name is built from the local date, e.g. ui-20240131.log, and must match how
-			// the "ui" log subdirectory names its files.
+			// SerilogSetup names the "ui" application's daily files in the logs folder.
 			var candidate = $"ui-{DateTime.Now:yyyyMMdd}.log";
 			var path = Path.Combine(LogDirectory, candidate);
 			if (File.Exists(path))

@@ -891,11 +891,12 @@ public sealed partial class CatalogViewModel : ObservableObject
     private async Task ClearStatusAfterDelayAsync()
     {
         // After 5 seconds the banner returns to Ready, but only if no new install or configuration
-        // has started since.
+        // has started since and the banner still shows the message this was armed for.
+        var armedFor = StatusMessage;
         await Task.Delay(5000).ConfigureAwait(false);
         Application.Current?.Dispatcher.Invoke(() =>
         {
-            if (!IsInstalling)
+            if (!IsInstalling && StatusMessage == armedFor)
                 StatusMessage = "Ready";
         });
     }

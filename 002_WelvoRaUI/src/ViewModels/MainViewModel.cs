@@ -54,8 +54,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     public async Task ConnectToPipeAsync()
     {
-        // Calling this again disposes the previous source without cancelling it, so an earlier
-        // loop already holding its token keeps running.
+        // Calling this again cancels and disposes the previous source, so an earlier loop still
+        // retrying ends.
+        _connectionCts?.Cancel();
         _connectionCts?.Dispose();
         _connectionCts = new CancellationTokenSource();
         var cancellationToken = _connectionCts.Token;

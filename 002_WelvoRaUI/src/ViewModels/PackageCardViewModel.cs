@@ -25,6 +25,7 @@ public sealed partial class PackageCardViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(FailureBadgeText))]
     [NotifyPropertyChangedFor(nameof(FailureTooltip))]
     [NotifyPropertyChangedFor(nameof(CanShowLog))]
+    [NotifyPropertyChangedFor(nameof(IsMachineInstalled))]
     private InstallHistoryEntry? _lastAttempt;
 
     /// <summary>
@@ -42,6 +43,7 @@ public sealed partial class PackageCardViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(SourcePillTooltip))]
     [NotifyPropertyChangedFor(nameof(ActionLabel))]
     [NotifyPropertyChangedFor(nameof(NeedsSystemInstall))]
+    [NotifyPropertyChangedFor(nameof(IsMachineInstalled))]
     private DetectionResult? _detection;
 
     /// <summary>
@@ -167,7 +169,7 @@ public sealed partial class PackageCardViewModel : ObservableObject
                 "Catalog:    " + Package.Identity.Version,
                 "Installed:  " + (Detection.InstalledVersion ?? "-"),
                 $"Detected:   via {Detection.Kind.ToString().ToLowerInvariant()} " +
-                    $"at {Detection.DetectedAtUtc.ToLocalTime():yyyy-MM-dd HH:mm} UTC",
+                    $"at {Detection.DetectedAtUtc:yyyy-MM-dd HH:mm} UTC",
                 $"Scope:      {Detection.Scope}",
             };
 
