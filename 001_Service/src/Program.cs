@@ -19,7 +19,7 @@ GlobalExceptionLogging.HookCommonHandlers("WelvoRa.Service");
 
 try
 {
-    StartupBanner.Write(Log.Logger, "WelvoRa.Service", (KioskOptions?)null);
+    StartupBanner.Write(Log.Logger, "WelvoRa.Service");
     DataDirectoryAcl.EnsureUsersCanWrite(Log.Logger);
 
     var builder = Host.CreateApplicationBuilder(args);

@@ -74,7 +74,6 @@ public partial class MainWindow : System.Windows.Window
 
 	private void OnWindowLoaded(object sender, RoutedEventArgs e)
 	{
-		var t0 = Stopwatch.GetTimestamp();
 		Log.Information(
 			"MainWindow.Loaded: ActualWidth={W:N0} ActualHeight={H:N0} WindowState={WS} Visibility={V} CatalogContent.IsVisible={CV} CatalogContent.ActualSize={CW:N0}x{CH:N0}",
 			ActualWidth, ActualHeight, WindowState, Visibility,
@@ -91,7 +90,7 @@ public partial class MainWindow : System.Windows.Window
 		LogoImage.Visibility = Visibility.Collapsed;
 		// Runs on the UI thread until its first await, and ConfigureAwait(true) inside brings it
 		// back there, so LogoImage is only touched on the dispatcher.
-		_ = LoadBrandingLogoAsync(t0);   // fire-and-forget — we don't await in Loaded
+		_ = LoadBrandingLogoAsync();   // fire-and-forget — we don't await in Loaded
 
 		// Auto-load catalog.
 		if (_viewModel.Catalog.LoadCatalogCommand.CanExecute(null))
@@ -107,7 +106,7 @@ public partial class MainWindow : System.Windows.Window
 	/// Async wrapper around BrandingService.GetLogoAsync. Updates the LogoImage Source
 	/// + Visibility on the dispatcher once the response arrives.
 	/// </summary>
-	private async Task LoadBrandingLogoAsync(long windowLoadedTimestamp)
+	private async Task LoadBrandingLogoAsync()
 	{
 		var t0 = Stopwatch.GetTimestamp();
 		try

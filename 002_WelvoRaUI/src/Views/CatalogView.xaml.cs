@@ -38,11 +38,10 @@ public partial class CatalogView : UserControl
 
 		DataContextChanged += (_, e) =>
 		{
-			var newTypeName = e.NewValue?.GetType().FullName ?? "<null>";
 			Serilog.Log.Debug(
 				"CatalogView.DataContextChanged: Old={Old} New={New}",
 				e.OldValue?.GetType().FullName ?? "<null>",
-				newTypeName);
+				e.NewValue?.GetType().FullName ?? "<null>");
 		};
 	}
 }

@@ -78,7 +78,7 @@ public sealed class PipeServerHostedService : BackgroundService
         {
             _logger.Information("Waiting for active script to complete before shutdown (max 60s)...");
 
-            var shutdownTimeout = System.TimeSpan.FromSeconds(60);
+            var shutdownTimeout = TimeSpan.FromSeconds(60);
             var elapsed = System.Diagnostics.Stopwatch.StartNew();
 
             while (_scriptExecutor.IsBusy && elapsed.Elapsed < shutdownTimeout)
@@ -244,8 +244,7 @@ public sealed class PipeServerHostedService : BackgroundService
             }
         }
 
-        return Task.FromResult<InstallRequestResult>(
-            new InstallRequestResult(immediateResponse, AfterResponseAsync));
+        return Task.FromResult(new InstallRequestResult(immediateResponse, AfterResponseAsync));
     }
 
     /// <summary>

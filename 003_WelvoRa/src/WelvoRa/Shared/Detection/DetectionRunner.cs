@@ -106,7 +106,7 @@ public sealed class DetectionRunner
             var isSlow = probeMs > slowMs;
             // The marker is empty whenever the Debug branch runs, so it shows only on Information
             // lines.
-            var slowMarker = probeMs > slowMs ? $" [slow: budget {slowMs:N0}ms]" : string.Empty;
+            var slowMarker = isSlow ? $" [slow: budget {slowMs:N0}ms]" : string.Empty;
             if (isSlow)
             {
                 _logger.Information(

@@ -15,7 +15,6 @@ public static class StartupBanner
     /// </summary>
     public static void Write(ILogger logger, string applicationName, KioskOptions? options = null)
     {
-        string version = KioskVersion.Value;
         // Both clocks are read once, so the local and UTC stamps describe the same moment.
         var now = DateTime.Now;
         var utc = DateTime.UtcNow;
@@ -25,7 +24,7 @@ public static class StartupBanner
         logger.Information("{Banner}", "============================================================");
         logger.Information("{Banner} {Application} starting", "============================================================", applicationName);
         logger.Information("{Banner}", "============================================================");
-        logger.Information("Version:       {Version}", version);
+        logger.Information("Version:       {Version}", KioskVersion.Value);
         // These format strings are culture-sensitive; only the literal "Z" marks the second value
         // as UTC.
         logger.Information("Started at:    {LocalTime} (local) / {UtcTime} (UTC)",
