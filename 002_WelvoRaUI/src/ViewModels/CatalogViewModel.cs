@@ -355,7 +355,7 @@ public sealed partial class CatalogViewModel : ObservableObject
             // Source comes from package.Install. This path is only reached for packages that have
             // a machine part.
             var request = new InstallRequest(
-                Type: "InstallRequest",
+                Type: PipeMessageTypes.InstallRequest,
                 PackageId: package.Id,
                 PackageName: package.Title,
                 ScriptUrl: package.Install!.Source,
@@ -459,7 +459,7 @@ public sealed partial class CatalogViewModel : ObservableObject
             _logger.Warning("ConfirmRequest {Id}: no UI dispatcher — replying No", request.Id);
             // With no dispatcher there is no one to ask, so the answer is No. This defaults to not
             // terminating anything.
-            return new ConfirmResponse("ConfirmResponse", request.Id, ConfirmResult.No, DateTime.UtcNow);
+            return new ConfirmResponse(PipeMessageTypes.ConfirmResponse, request.Id, ConfirmResult.No, DateTime.UtcNow);
         }
 
         // InvokeAsync is awaited instead of Invoke, so this handler does not hold the reader
@@ -492,7 +492,7 @@ public sealed partial class CatalogViewModel : ObservableObject
             return answer;
         }).Task.ConfigureAwait(false);
 
-        return new ConfirmResponse("ConfirmResponse", request.Id, result, DateTime.UtcNow);
+        return new ConfirmResponse(PipeMessageTypes.ConfirmResponse, request.Id, result, DateTime.UtcNow);
     }
 
     private async Task HandleTerminalStatusAsync(InstallStatusResponse response)
@@ -583,7 +583,7 @@ public sealed partial class CatalogViewModel : ObservableObject
             if (_pipeClient.IsConnected)
             {
                 var request = new DetectionRequest(
-                    Type: "DetectionRequest",
+                    Type: PipeMessageTypes.DetectionRequest,
                     PackageId: package.Id,
                     Timestamp: DateTime.UtcNow);
                 await _pipeClient.SendDetectionRequestAsync(request, cancellationToken).ConfigureAwait(false);
@@ -676,7 +676,7 @@ public sealed partial class CatalogViewModel : ObservableObject
             if (_pipeClient.IsConnected)
             {
                 var request = new DetectionRequest(
-                    Type: "DetectionRequest",
+                    Type: PipeMessageTypes.DetectionRequest,
                     PackageId: null,
                     Timestamp: DateTime.UtcNow);
                 await _pipeClient.SendDetectionRequestAsync(request, cancellationToken).ConfigureAwait(false);

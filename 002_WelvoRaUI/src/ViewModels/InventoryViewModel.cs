@@ -11,8 +11,6 @@ namespace WelvoRa.UI.ViewModels;
 
 public sealed partial class InventoryViewModel : ObservableObject
 {
-    private const string WingetUpgradeRequestType = "WingetUpgradeRequest";
-
     private readonly WingetProbe _wingetProbe;
     private readonly IPipeClient _pipeClient;
     private readonly ILogger _logger;
@@ -90,7 +88,7 @@ public sealed partial class InventoryViewModel : ObservableObject
         row.SetUpgradeStarting();
 
         var request = new InstallRequest(
-            Type: WingetUpgradeRequestType,
+            Type: PipeMessageTypes.WingetUpgradeRequest,
             PackageId: row.Id,
             PackageName: row.Name,
             ScriptUrl: string.Empty,

@@ -23,8 +23,6 @@ namespace WelvoRa.Service;
 /// </summary>
 public sealed class PipeServerHostedService : BackgroundService
 {
-    private const string WingetUpgradeRequestType = "WingetUpgradeRequest";
-
     private readonly KioskOptions _options;
     private readonly IScriptValidator _scriptValidator;
     private readonly IScriptExecutor _scriptExecutor;
@@ -113,7 +111,7 @@ public sealed class PipeServerHostedService : BackgroundService
     {
         // Winget upgrade requests share the InstallRequest envelope but are dispatched to
         // a different pipeline — no script to validate / execute.
-        if (string.Equals(request.Type, WingetUpgradeRequestType, StringComparison.Ordinal))
+        if (string.Equals(request.Type, PipeMessageTypes.WingetUpgradeRequest, StringComparison.Ordinal))
         {
             return HandleWingetUpgradeAsync(request);
         }

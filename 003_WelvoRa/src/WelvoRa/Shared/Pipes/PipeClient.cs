@@ -319,17 +319,17 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
                 ? typeProp.GetString()
                 : null;
 
-            if (string.Equals(type, "InstallStatus", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(type, PipeMessageTypes.InstallStatus, StringComparison.OrdinalIgnoreCase))
             {
                 HandleInstallStatusMessage(json);
             }
-            else if (string.Equals(type, "ConfirmRequest", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(type, PipeMessageTypes.ConfirmRequest, StringComparison.OrdinalIgnoreCase))
             {
                 // Runs off the read loop because the handler may wait for a user's answer; the
                 // loop must keep reading meanwhile.
                 _ = Task.Run(() => HandleConfirmRequestMessageAsync(json, cancellationToken), cancellationToken);
             }
-            else if (string.Equals(type, "DetectionResults", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(type, PipeMessageTypes.DetectionResults, StringComparison.OrdinalIgnoreCase))
             {
                 HandleDetectionResultsMessage(json);
             }
@@ -440,7 +440,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
                 request.Id);
             await SendConfirmResponseInternalAsync(
                 new ConfirmResponse(
-                    Type: "ConfirmResponse",
+                    Type: PipeMessageTypes.ConfirmResponse,
                     Id: request.Id,
                     Result: ConfirmResult.No,
                     Timestamp: DateTime.UtcNow),
@@ -460,7 +460,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
         {
             _logger.Error(ex, "ConfirmRequest handler threw — replying No for id {Id}", request.Id);
             response = new ConfirmResponse(
-                Type: "ConfirmResponse",
+                Type: PipeMessageTypes.ConfirmResponse,
                 Id: request.Id,
                 Result: ConfirmResult.No,
                 Timestamp: DateTime.UtcNow);
