@@ -87,8 +87,8 @@ public sealed partial class HistoryViewModel : ObservableObject
             return;
         // Owner may be null when no history window is open; the log viewer then opens without an
         // owner.
-        var viewWindow = System.Windows.Application.Current?.Windows.OfType<WelvoRa.UI.Views.HistoryWindow>().FirstOrDefault();
-        var view = new WelvoRa.UI.Views.LogViewerWindow(row.ToLogView()) { Owner = viewWindow };
-        view.ShowDialog();
+        var owner = System.Windows.Application.Current?.Windows.OfType<WelvoRa.UI.Views.HistoryWindow>().FirstOrDefault();
+        var window = new WelvoRa.UI.Views.LogViewerWindow(row.ToLogView()) { Owner = owner };
+        window.ShowDialog();
     }
 }

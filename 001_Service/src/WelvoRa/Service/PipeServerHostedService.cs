@@ -195,10 +195,10 @@ public sealed class PipeServerHostedService : BackgroundService
                     DurationSeconds: null,
                     Timestamp: DateTime.UtcNow);
 
-                 // 2. Push Running status report to the dialog
+                // 2. Push Running status report to the dialog
                 await _pipeServer.SendStatusAsync(runningResponse, ct).ConfigureAwait(false);
 
-                 // 3. Install application from given installer url.
+                // 3. Install application from given installer url.
                 var result = await _scriptExecutor.ExecuteAsync(request, ct).ConfigureAwait(false);
 
                 // Freed before the client hears the result, so its next request is not refused.

@@ -4,8 +4,8 @@ namespace WelvoRa.Shared.Models;
 public sealed record PackagePreInstall
 {
     /// <summary>
-    /// If a process with this name is running the orchestrator returns
-    /// <see cref="Enums.ExitCode.BlockedByRunningSoftware"/> so the kiosk
+    /// If a process with this name is running the service sends a
+    /// <see cref="ConfirmRequest"/> so the kiosk
     /// can prompt the operator before continuing. Null = no check.
     /// </summary>
     public PackageProcessCheck? ProcessCheck { get; init; }
